@@ -37,6 +37,7 @@ namespace vs.com.galretro.pam.nivs
         private DataTable MRLs = new DataTable();
         private StreamLoop m_stream_loop;
         private CapLoop m_capture_loop;
+        private recLoop m_rec_loop;
 
         public EntryPoint(IDCIConfiguration idcic, IDCILog idcil)
             : base(idcic, idcil)
@@ -48,6 +49,7 @@ namespace vs.com.galretro.pam.nivs
             // a separator.
             if (s.IndexOf(':') == -1)
                 s = Path.GetFullPath(s);
+            iVRroot = s;
 
             //prepare folders
             m_StreamFileFoldername = s + "stream/";
@@ -86,8 +88,12 @@ namespace vs.com.galretro.pam.nivs
             {
                 m_capture_loop = new CapLoop(this, m_SeqFileFoldername, m_FPS, m_FrameQueueLength);
             }
+            if (((System.Collections.Generic.Dictionary<string, object>)m_idcic.GlobalParamMap)["IsRecordModuleEnabled"].ToString() == "1")
+            {
+                m_rec_loop = new recLoop(iVRroot + "record/");
+            }
 
-            // Blocks init for the configured delay in seconds after both loops were created.
+            // Blocks init for the configured delay in seconds after the loops were created.
             Thread.Sleep(m_SystemStartupDelay * 1000);
 
             Console.WriteLine("init(): Services is running ...");
@@ -126,6 +132,7 @@ namespace vs.com.galretro.pam.nivs
             m_IsDisposed = true;
             if (m_stream_loop != null) m_stream_loop.stop();
             if (m_capture_loop != null) m_capture_loop.stop();
+            if (m_rec_loop != null) m_rec_loop.onExit();
             base.stop();
         }
         #endregion

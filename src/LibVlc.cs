@@ -37,6 +37,13 @@ namespace vs.com.galretro.pam.nivs
                IntPtr p_instance,
                [MarshalAs(UnmanagedType.LPStr)] string psz_mrl);
 
+        /// <summary>
+        /// Adds an option such as ":sout=..." to the media; libVLC 3 reads the stream output only from
+        /// here, not from the instance's arguments.
+        /// </summary>
+        [DllImport(VLC_NATIVE_LIB_PATHNAME, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void libvlc_media_add_option(IntPtr p_md, [MarshalAs(UnmanagedType.LPStr)] string psz_options);
+
         [DllImport(VLC_NATIVE_LIB_PATHNAME, CallingConvention = CallingConvention.Cdecl, EntryPoint = "libvlc_media_release")]
         public static extern void libvlc_media_release(IntPtr p_meta_desc);
 

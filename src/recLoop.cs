@@ -64,9 +64,9 @@ namespace vs.com.galretro.pam.nivs
             {
                 Console.WriteLine(e.StackTrace);
             }
-            // Takes the first three characters, such as a drive root with its separator, to match
+            // Takes the path's root, such as a drive root with its separator, to match
             // DriveInfo.Name.
-            driveletter = record_path.Substring(0, 3);
+            driveletter = Path.GetPathRoot(record_path);
             this.getFreeSpace(driveletter);
             rnd = 0;
             stateCode = 0;
@@ -167,13 +167,13 @@ namespace vs.com.galretro.pam.nivs
                             // hourly round before the new file starts.
                             if (getFreeSpace(recorders[i].record_path) < 12000)  /*       Leave 12 Giga Bytes on system drive       */
                             {
-                                m_string = recorders[i].record_path + "\\" + getOldestFile(recorders[i].record_path);
+                                m_string = recorders[i].record_path + Path.DirectorySeparatorChar + getOldestFile(recorders[i].record_path);
                                 Console.WriteLine("Delete ..." + m_string);
                                 File.Delete(m_string);
                             }
                             // rnd alternates the slot, so the new recorder never replaces the one
                             // still running until the hour turns.
-                            recorders[i].flip_flop[rnd % 2] = new recorder(2000, "", recorders[i].mrl, recorders[i].record_path + "\\" + Arguments.getCompleteFilename());
+                            recorders[i].flip_flop[rnd % 2] = new recorder(2000, "", recorders[i].mrl, recorders[i].record_path + Path.DirectorySeparatorChar + Arguments.getCompleteFilename());
                             recorders[i].flip_flop[rnd % 2].startRecording();
                         }
                         aTimer.Enabled = true;        /*              restart the timer now              */
@@ -228,7 +228,7 @@ namespace vs.com.galretro.pam.nivs
             record_path = _path;
             // Slot 0 is created at construction and started by recLoop; slot 1 is filled at the
             // first hourly round.
-            flip_flop[0] = new recorder(2000, "", _mrl, _path + "\\" + Arguments.getCompleteFilename());
+            flip_flop[0] = new recorder(2000, "", _mrl, _path + Path.DirectorySeparatorChar + Arguments.getCompleteFilename());
         }
     }
 }

@@ -9,8 +9,6 @@ namespace vs.com.galretro.pam.nivs.alarm
     /// Channels passed to handlers are 1-based; alarmType is the device's dwAlarmType value cast to
     /// int.
     /// </summary>
-    public delegate void onAlarmEvent(int channel, int alarmType);
-
     public class HikvisionAlarm2
     {
         private event hikMethods.fMessCallBack_NEW m_AlarmCallback = null;
