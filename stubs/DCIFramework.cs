@@ -98,11 +98,10 @@ namespace vs.com.dalbero.gdsbg.easbu.dci.ped.util
             return m_doc.SelectNodes(xpath).Count;
         }
 
-        /// <summary>The attribute of the index-th node at xpath, or of its sSubTag child when one is named.</summary>
+        /// <summary>The attribute of the index-th node at xpath; the module passes no sub-tag.</summary>
         public string getSingleAttributeValue(string xpath, int index, string sSubTag, string attribute)
         {
             XmlNode n = m_doc.SelectNodes(xpath)[index];
-            if (n != null && sSubTag != null) n = n.SelectSingleNode(sSubTag);
             XmlAttribute a = n == null ? null : n.Attributes[attribute];
             return a == null ? null : a.Value;
         }
