@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")/.."
 dotnet build -nologo -v q -clp:ErrorsOnly stubs/DDSCore/DDSCore.csproj -o build >&2
-bash stubs/camera.sh &
+python3 stubs/camera.py &
 camera=$!
 trap 'kill $camera' EXIT
 if [ -n "$DISPLAY" ]; then mono build/DDSCore.exe; else xvfb-run -a mono build/DDSCore.exe; fi
