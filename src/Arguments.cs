@@ -11,12 +11,12 @@ namespace vs.com.galretro.pam.nivs
             @"--plugin-path=.\lib\vlcsdk\plugins"
         };
         /// <summary>
-        /// The acodec parameter is not used; audio is always dropped by the transcode chain.
+        /// acodec is the transcode chain's audio codec; "none" drops the audio.
         /// </summary>
         public static string[] getRecordingArgs(int buffering, string acodec, string path)
         {
             List<string> lsArgs = new List<string>(argBasicConf);
-            lsArgs.Add("--sout=#transcode{acodec=none}:std{access=file, mux=mp4,dst='" +path+ "'}");
+            lsArgs.Add("--sout=#transcode{acodec=" + acodec + "}:std{access=file, mux=mp4,dst='" +path+ "'}");
             lsArgs.Add("--rtsp-caching=" + buffering);
             return lsArgs.ToArray();
         }
@@ -24,12 +24,12 @@ namespace vs.com.galretro.pam.nivs
         {
             List<string> lsArgs = new List<string>();
             // These options give a 352x288 RV32 frame; the pitch is 352 pixels times 4 bytes,
-            // which is 1152.
-            lsArgs.Add("--sout-rtp-caching=" + rtsp_caching);
+            // which is 1408.
+            lsArgs.Add("--rtsp-caching=" + rtsp_caching);
             lsArgs.Add("--vmem-chroma=RV32");
             lsArgs.Add("--vmem-width=352");
             lsArgs.Add("--vmem-height=288");
-            lsArgs.Add("--vmem-pitch=1152");
+            lsArgs.Add("--vmem-pitch=1408");
             lsArgs.Add("--snapshot-format=jpg");
             return lsArgs.ToArray();
         }
@@ -58,7 +58,7 @@ namespace vs.com.galretro.pam.nivs
             if (niTime >=       0 && niTime < 5950)
                 prefix = now.ToString("yyyyMMdd_HH_") + now.ToString("HHmmss_");
 
-            else if (niTime >= 5950 && niTime < 5959)
+            else if (niTime >= 5950 && niTime <= 5959)
             {
                 if (zone_next < 10)
                     nextHour  = "0" + zone_next;
@@ -69,7 +69,6 @@ namespace vs.com.galretro.pam.nivs
                 if (zone_next > 23) zone_next = 0;
             }
 
-            // When niTime is 5959 neither branch above matches, so the prefix stays empty.
             if (zone_next < 10)
                 nextHour = "0" + zone_next + "0000.mp4";
             else

@@ -36,6 +36,7 @@ namespace vs.com.galretro.pam.nivs
         object m_oRefreshLock = new object();
         DateTime m_dtLoopFileLastWriteTime = default(DateTime);
         List<ParamPair> m_lsppCapturerItem = new List<ParamPair>();
+        List<string> m_lsDListID = new List<string>();
 
         public CapLoop(EntryPoint ep, string sWorkDir, int FPS, int QueueLength)
         {
@@ -78,13 +79,18 @@ namespace vs.com.galretro.pam.nivs
 
         public void stop()
         {
-            m_IsStopped = true;
-            if (m_tmrRefreshLoopList != null)
+            // The refresh lock waits for a running refresh and keeps getCurrentPic off the lists
+            // while they are cleared.
+            lock (m_oRefreshLock)
             {
-                m_tmrRefreshLoopList.Dispose();
-                m_tmrRefreshLoopList = null;
+                m_IsStopped = true;
+                if (m_tmrRefreshLoopList != null)
+                {
+                    m_tmrRefreshLoopList.Dispose();
+                    m_tmrRefreshLoopList = null;
+                }
+                stop_capturers();
             }
-            stop_capturers();
         }
 
 
@@ -149,6 +155,10 @@ namespace vs.com.galretro.pam.nivs
                                 m_sLoop_Save_Path = Path.GetFullPath(m_sWorkDir + v);
                             else
                                 m_sLoop_Save_Path = v; 
+                            // File and folder names are appended to the save path, so it ends in a
+                            // separator.
+                            if (!m_sLoop_Save_Path.EndsWith("/") && !m_sLoop_Save_Path.EndsWith("\\"))
+                                m_sLoop_Save_Path += Path.DirectorySeparatorChar;
                             if (!Directory.Exists(m_sLoop_Save_Path)) Directory.CreateDirectory(m_sLoop_Save_Path);
                             break;
                         case "loop_config_file":
@@ -165,10 +175,11 @@ namespace vs.com.galretro.pam.nivs
                 }
                 readLoopFile(m_sWorkDir + m_sLoop_config_file);
                 // Every history subdirectory is deleted at startup, so kept snapshots do not
-                // survive a reset.
+                // survive a reset; with no save_path of its own the work directory is left as it is.
                 string[] subdir = Directory.GetDirectories(m_sLoop_Save_Path,"*",SearchOption.TopDirectoryOnly);
-                foreach (string d in subdir)
-                    Directory.Delete(d, true);
+                if (Path.GetFullPath(m_sLoop_Save_Path) != Path.GetFullPath(m_sWorkDir))
+                    foreach (string d in subdir)
+                        Directory.Delete(d, true);
                 if (m_Is_Loop_refresh_enabled)
                 {
                     if (m_tmrRefreshLoopList != null) m_tmrRefreshLoopList.Dispose();
@@ -183,14 +194,25 @@ namespace vs.com.galretro.pam.nivs
 
         void onTimerRefreshLoopFile(object oValue)
         {
-            if (m_IsStopped) return;
-            // The timer is halted during the work so that a slow run does not start again before
-            // it finishes.
-            m_tmrRefreshLoopList.Change(Timeout.Infinite, Timeout.Infinite);
-            readLoopFile(m_sWorkDir + m_sLoop_config_file);
-            int count=snapshotItems();
-            Console.WriteLine("onTimerRefreshLoopFile(): snapshotItems({1}): time = {0}", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss,fff"), count );
-            m_tmrRefreshLoopList.Change(m_Loop_run_delay * 100, m_Loop_run_delay*100);
+            // The work runs under the refresh lock, so stop() waits for it to finish.
+            lock (m_oRefreshLock)
+            {
+                if (m_IsStopped) return;
+                // The timer is halted during the work so that a slow run does not start again
+                // before it finishes; a failed run is reported and the timer started again.
+                m_tmrRefreshLoopList.Change(Timeout.Infinite, Timeout.Infinite);
+                try
+                {
+                    readLoopFile(m_sWorkDir + m_sLoop_config_file);
+                    int count=snapshotItems();
+                    Console.WriteLine("onTimerRefreshLoopFile(): snapshotItems({1}): time = {0}", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss,fff"), count );
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.StackTrace);
+                }
+                m_tmrRefreshLoopList.Change(m_Loop_run_delay * 100, m_Loop_run_delay*100);
+            }
         }
 
         int snapshotItems()
@@ -203,19 +225,29 @@ namespace vs.com.galretro.pam.nivs
 
                 if (m_Loop_Kept_Max_File > 0)
                 {
-                    // Each stream's history lives in its own subfolder; the latest snapshot file
-                    // sits beside it as ID.jpg.
-                    string sPath = m_sLoop_Save_Path + ct.m_sStreamID + '/';
-                    if (!Directory.Exists(sPath)) Directory.CreateDirectory(sPath);
-                    string sFile = DateTime.Now.ToString(m_sLoop_Kept_File_Format.Replace("$(filename)", ct.m_sStreamID)) + ".jpg";
-                    // File.Copy throws if the formatted name already exists, for example when two
-                    // runs fall within the same hundredth of a second.
-                    File.Copy(m_sLoop_Save_Path + ct.m_sStreamID + ".jpg", sPath + sFile);
-                    string[] sDirs=Directory.GetFiles(sPath, "*");
-                    Array.Sort(sDirs, new CompareFileByDate());
-                    // Files are sorted oldest first by write time, and the oldest are deleted
-                    // until only the maximum number is kept.
-                    for (int j = 0; j < sDirs.Length - m_Loop_Kept_Max_File; j++) File.Delete(sDirs[j]);
+                    // A capturer whose copy fails, for example with no snapshot yet, is reported
+                    // and the others are still copied.
+                    try
+                    {
+                        // Each stream's history lives in its own subfolder; the latest snapshot file
+                        // sits beside it as ID.jpg.
+                        string sPath = m_sLoop_Save_Path + ct.m_sStreamID + '/';
+                        if (!Directory.Exists(sPath)) Directory.CreateDirectory(sPath);
+                        // The ID is put in after the date is formatted, so its letters stay as they are.
+                        string sFile = DateTime.Now.ToString(m_sLoop_Kept_File_Format.Replace("$(filename)", "\"$(filename)\"")).Replace("$(filename)", ct.m_sStreamID) + ".jpg";
+                        // File.Copy throws if the formatted name already exists, for example when two
+                        // runs fall within the same hundredth of a second.
+                        File.Copy(m_sLoop_Save_Path + ct.m_sStreamID + ".jpg", sPath + sFile);
+                        string[] sDirs=Directory.GetFiles(sPath, "*");
+                        Array.Sort(sDirs, new CompareFileByDate());
+                        // Files are sorted oldest first by write time, and the oldest are deleted
+                        // until only the maximum number is kept.
+                        for (int j = 0; j < sDirs.Length - m_Loop_Kept_Max_File; j++) File.Delete(sDirs[j]);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.StackTrace);
+                    }
                 }
             }
             return count;
@@ -229,6 +261,7 @@ namespace vs.com.galretro.pam.nivs
             }
             m_lscpt.Clear();
             m_lsppCapturerItem.Clear();
+            m_lsDListID.Clear();
         }
 
         void readLoopFile(string sFilePath)
@@ -259,6 +292,9 @@ namespace vs.com.galretro.pam.nivs
                         // Only the text before the first comma is used, and it must be in the form
                         // key=host/path.
                         string[] lines = sLine.Split(new char[] { ',' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                        // A line of commas alone is skipped like one with no '=', so a reload
+                        // never stops half done.
+                        if (lines.Length == 0) continue;
                         int index = lines[0].IndexOf('=');
                         if (index == -1) continue;
 
@@ -279,6 +315,16 @@ namespace vs.com.galretro.pam.nivs
 
                             lscptTmp.Add(m_lscpt[index]);
                             m_lscpt[index] = null;
+                        }
+                    }
+                    // Capturers from dlist.txt are not in the loop file and are kept as they are.
+                    for (int i = 0; i < m_lscpt.Count; i++)
+                    {
+                        if (m_lscpt[i] != null && m_lsDListID.Contains(m_lsppCapturerItem[i].id))
+                        {
+                            lsppTmp.Add(m_lsppCapturerItem[i]);
+                            lscptTmp.Add(m_lscpt[i]);
+                            m_lscpt[i] = null;
                         }
                     }
                     foreach (Capturer c in m_lscpt)
@@ -327,6 +373,7 @@ namespace vs.com.galretro.pam.nivs
                         // A line with no comma leaves only one element, so reading lines[1] throws
                         // an exception.
                         addCaptureItem(lines[0], lines[1], null, null);
+                        m_lsDListID.Add(lines[0]);
                     }
                 }
                 catch (Exception ex)

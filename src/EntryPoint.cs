@@ -187,9 +187,16 @@ namespace vs.com.galretro.pam.nivs
                 {
                     File.Copy(m_SeqFileFoldername + "dlist.txt", m_SeqFileFoldername + "dlist.bak", true);
                 }
+                else
+                {
+                    // With no dlist.txt yet, rolling back leaves no file, not an older backup.
+                    File.Delete(m_SeqFileFoldername + "dlist.bak");
+                }
 
                 string[,] connInfo = new string[160, 2];
-                readText(m_SeqFileFoldername + "dlist.txt", connInfo);
+                // The first request finds no dlist.txt yet, and every ID is then new.
+                if (File.Exists(m_SeqFileFoldername + "dlist.txt"))
+                    readText(m_SeqFileFoldername + "dlist.txt", connInfo);
 
                 int iError = 0;
                 //check this for repeated streaming request
@@ -236,9 +243,12 @@ namespace vs.com.galretro.pam.nivs
                 }
                 if (iError != 0)
                 {
+                    // The lines written before the error are gone from the file, so none is returned.
+                    avlcpargs.Clear();
                     File.Delete(m_SeqFileFoldername + "dlist.txt");
                     //copy dlist.bak to dlist.txt
-                    File.Move(m_SeqFileFoldername + "dlist.bak", m_SeqFileFoldername + "dlist.txt");
+                    if (File.Exists(m_SeqFileFoldername + "dlist.bak"))
+                        File.Move(m_SeqFileFoldername + "dlist.bak", m_SeqFileFoldername + "dlist.txt");
                 }
             }
             catch (Exception e)
@@ -256,6 +266,9 @@ namespace vs.com.galretro.pam.nivs
             mrl = getMRL(sStreamID, sChannelType);
             if (string.IsNullOrEmpty(mrl))
                 return null;
+            // An error marker is handed on as it is, so the caller sees it and rolls back.
+            if (mrl.StartsWith("Error"))
+                return mrl;
 
             return sStreamID + "," + mrl;
         }
@@ -291,12 +304,16 @@ namespace vs.com.galretro.pam.nivs
                 //dvr
                 s_sql = Arguments.unicode2mrl_for_dvr;
             }
-            else if (device_psn.StartsWith("T003") || device_psn.StartsWith("T004"))
+            else
             {
-                //IP_CAMERA
+                //IP_CAMERA: T003, T004 and every other prefix
                 s_sql = Arguments.unicode2mrl_for_ipc;
             }
             ds1 = dbf.executeQuery(s_sql, null);
+            if (ds1 == null || ds1.Tables[0].Rows.Count == 0)
+            {
+                return "Error: check camera id";
+            }
             dt1 = ds1.Tables[0];
             if (device_psn.StartsWith("T001"))
             {

@@ -134,11 +134,11 @@ namespace vs.com.galretro.pam.nivs
         public static extern void libvlc_clearerr();
 
         /// <summary>
-        /// Returns null when no error is pending; the marshaller copies the text.
+        /// Returns IntPtr.Zero when no error is pending; the text stays libVLC's, so the caller
+        /// copies it with Marshal.PtrToStringAnsi and never frees it.
         /// </summary>
         [DllImport(VLC_NATIVE_LIB_PATHNAME, CallingConvention = CallingConvention.Cdecl)]
-        [return: MarshalAs(UnmanagedType.LPStr)]
-        public static extern string libvlc_errmsg();
+        public static extern IntPtr libvlc_errmsg();
 
     }
 }

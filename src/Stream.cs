@@ -59,14 +59,14 @@ namespace vs.com.galretro.pam.nivs
 
         public StreamStatus Status { get { return m_ss; } }
         /// <summary>
-        /// Starts playback briefly if the stream is not playing and stops it again afterwards, so
-        /// state is left as it was.
+        /// Starts playback briefly if the stream is stopped and stops it again afterwards, so
+        /// state is left as it was; a paused stream gives its paused picture.
         /// </summary>
         public string player_snapshot()          /* return an absolute file path if OK, or null if NG. */
         {
             try
             {
-                if (m_ss != StreamStatus.Playing)
+                if (m_ss == StreamStatus.Stopped)
                     m_playerVLC.Play();
 
                 // Gives the player a second to produce a frame before the snapshot.
@@ -82,7 +82,7 @@ namespace vs.com.galretro.pam.nivs
             }
             finally
             {
-                if (m_ss != StreamStatus.Playing)
+                if (m_ss == StreamStatus.Stopped)
                     m_playerVLC.Stop();
             }
 
@@ -167,7 +167,8 @@ namespace vs.com.galretro.pam.nivs
         }
         private void stopStreaming()
         {
-            if (m_ss == StreamStatus.Playing)
+            // A paused stream is stopped too.
+            if (m_ss != StreamStatus.Stopped)
             {
                 m_playerVLC.Stop();
                 m_ss = StreamStatus.Stopped;
@@ -176,9 +177,9 @@ namespace vs.com.galretro.pam.nivs
         private void pauseStreaming(bool DoPause)
         {
             m_playerVLC.Set_Pause(DoPause);
-            // Paused is reached only from Stopped, and unpausing returns to Playing only from
+            // Paused is reached only from Playing, and unpausing returns to Playing only from
             // Paused; other states stay as they were.
-            if (m_ss == StreamStatus.Stopped && DoPause)
+            if (m_ss == StreamStatus.Playing && DoPause)
             {
                 m_ss = StreamStatus.Paused;
             }

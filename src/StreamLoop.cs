@@ -71,9 +71,8 @@ namespace vs.com.galretro.pam.nivs
                 System.Security.Policy.Evidence ev = new System.Security.Policy.Evidence(AppDomain.CurrentDomain.Evidence);
                 AppDomain aditem = AppDomain.CreateDomain(string.Empty, ev, ads);
 
-                // Domains and work items are kept in separate lists that share an index only while
-                // creation succeeds; a stream whose construction throws leaves a domain with no
-                // item.
+                // Domains and work items are kept in separate lists that share an index; a stream
+                // whose construction throws has its domain removed and unloaded below.
                 m_lsadWorkItem.Add(aditem);
                 try
                 {
@@ -95,10 +94,17 @@ namespace vs.com.galretro.pam.nivs
                 }
                 catch (Exception e)
                 {
+                    Console.WriteLine("addStreamItem(" + sStreamID + "): " + e);
+                    if (m_lsiivrwi.Count < m_lsadWorkItem.Count)
+                    {
+                        m_lsadWorkItem.Remove(aditem);
+                        AppDomain.Unload(aditem);
+                    }
                 }
             }
             catch (Exception e)
             {
+                Console.WriteLine("addStreamItem(" + sStreamID + "): " + e);
             }
         }
 
@@ -169,6 +175,9 @@ namespace vs.com.galretro.pam.nivs
             {
                 try
                 {
+                    // Waits for the UI thread to show the form, so that Close reaches it.
+                    while (m_thdStreamForm.IsAlive && (m_sf == null || !m_sf.IsHandleCreated))
+                        Thread.Sleep(100);
                     if (m_sf != null)
                         m_sf.Close();
                     // Closing the form ends Application.Run so the UI thread can be joined.
@@ -197,6 +206,7 @@ namespace vs.com.galretro.pam.nivs
                     }
                     catch (System.CannotUnloadAppDomainException e)
                     {
+                        Thread.Sleep(1000);
                         continue;
                     }
                 }

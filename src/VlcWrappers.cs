@@ -16,7 +16,7 @@ namespace vs.com.galretro.pam.nivs
         {
             m_Handle = LibVlc.libvlc_new(args.Length, args);
             if (m_Handle == IntPtr.Zero)
-                throw new InvalidOperationException("libvlc_new failed: " + LibVlc.libvlc_errmsg());
+                throw new InvalidOperationException("libvlc_new failed: " + System.Runtime.InteropServices.Marshal.PtrToStringAnsi(LibVlc.libvlc_errmsg()));
             foreach (string a in args)
                 if (a.StartsWith("--sout")) MediaOptions.Add(":" + a.Substring(2));
         }

@@ -38,14 +38,14 @@ namespace vs.com.galretro.pam.nivs
             dt = DateTime.Now;
             mmss = dt.Minute * 100 + dt.Second;
             // mmss is minutes*100 plus seconds, so 59:55 gives 5955, which lies inside this
-            // window.
-            if (mmss < 5959 && mmss > 5949)
+            // window of 59:50 to 59:59.
+            if (mmss <= 5959 && mmss > 5949)
                 transition = true;
             else
                 transition = false;
             try
             {
-                StreamReader srd = new StreamReader(record_path + "dlist.txt");
+                using (StreamReader srd = new StreamReader(record_path + "dlist.txt"))
                 while ((m_string = srd.ReadLine()) != null)
                 {
                     /*         0         1         2  index
@@ -89,6 +89,8 @@ namespace vs.com.galretro.pam.nivs
         private void OnTimedEvent(object source, ElapsedEventArgs e)
         {
             dt = DateTime.Now;
+            // A second tick within the same second is ignored, so each hand-over runs once.
+            if (dt.ToString("yyyyMMddHHmmss") == tsp) return;
             tsp = dt.ToString("yyyyMMddHHmmss");
             // At hh:59:50 a new file is started for every channel; at the top of the hour the
             // previous file is stopped, giving a ten-second overlap so no footage is lost at the
@@ -104,9 +106,9 @@ namespace vs.com.galretro.pam.nivs
         {
             aTimer.Enabled = false;
             stateCode = 3;
-            // Gives the main loop time to reach state 3 and stop every recorder before the thread
-            // is aborted.
-            Thread.Sleep(5000);
+            // Gives the main loop time to reach state 3 and stop every recorder, a second each,
+            // before the thread is aborted.
+            thMainLoop.Join(5000 + 1000 * recorders.Count);
             thMainLoop.Abort();
         }
         private long getFreeSpace(string drive)
@@ -159,6 +161,9 @@ namespace vs.com.galretro.pam.nivs
 
                     case 1:
                         stateCode = 0;
+                        // This hand-over's recorders replace the running ones, which the next hour
+                        // turn stops even after a start-up in the transition window.
+                        transition = false;
                         aTimer.Enabled = false;        /*              stop the timer now              */
                         rnd++;
                         for (i = 0; i < recorders.Count; i++)
@@ -168,8 +173,12 @@ namespace vs.com.galretro.pam.nivs
                             if (getFreeSpace(recorders[i].record_path) < 12000)  /*       Leave 12 Giga Bytes on system drive       */
                             {
                                 m_string = recorders[i].record_path + Path.DirectorySeparatorChar + getOldestFile(recorders[i].record_path);
-                                Console.WriteLine("Delete ..." + m_string);
-                                File.Delete(m_string);
+                                // A folder with no mp4 file yet gives no name, so nothing is deleted.
+                                if (File.Exists(m_string))
+                                {
+                                    Console.WriteLine("Delete ..." + m_string);
+                                    File.Delete(m_string);
+                                }
                             }
                             // rnd alternates the slot, so the new recorder never replaces the one
                             // still running until the hour turns.
@@ -180,10 +189,13 @@ namespace vs.com.galretro.pam.nivs
                         break;
 
                     case 2:
-                        // While the start-up transition flag is set, state 2 is never handled and
-                        // the loop keeps cycling on it.
+                        // The first hour turn after a start-up in the transition window has no
+                        // earlier recorder to stop: the one started then already runs into the new
+                        // hour.
                         if (transition)
                         {
+                            transition = false;
+                            stateCode = 0;
                             break;
                         }
                         stateCode = 0;

@@ -18,8 +18,8 @@ namespace vs.com.galretro.pam.nivs
         {
         }
         /// <summary>
-        /// An empty MRL or path falls back to built-in values, and buffering below 2000 is raised
-        /// to 2000.
+        /// An empty MRL, audio codec or path falls back to built-in values ("none" drops the audio),
+        /// and buffering below 2000 is raised to 2000.
         /// </summary>
         public recorder(int _buf, string _acodec,string _mrl,string _path)
         {
@@ -35,7 +35,7 @@ namespace vs.com.galretro.pam.nivs
                 path = "E:\\record\\demo.mp4";
             else
                 path = _path;
-            instVLC = new VlcInstance(Arguments.getRecordingArgs(buffering,"none",path));
+            instVLC = new VlcInstance(Arguments.getRecordingArgs(buffering, _acodec.Length == 0 ? "none" : _acodec, path));
             mediaVLC = new VlcMedia(instVLC, mrl);
             // The player is created at 352x288, the sub image size.
             playerVLC = new VlcMediaPlayer(mediaVLC, 352, 288);
@@ -62,9 +62,9 @@ namespace vs.com.galretro.pam.nivs
         public void stop()
         {
             stopRecording();
-            // Handles are released only when playback is stopped; each disposal is skipped for a
-            // zero handle.
-            if (!IsPlaying)
+            // Handles are released only when playback is stopped, and only once; each disposal is
+            // skipped for a zero handle.
+            if (!IsPlaying && playerVLC != null)
             {
                 if (playerVLC.m_Handle != IntPtr.Zero)
                     playerVLC.Dispose();

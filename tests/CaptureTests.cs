@@ -7,10 +7,10 @@ using vs.com.galretro.pam.nivs;
 
 public class CaptureTests
 {
-    static string mainXml(string loopFile, int enabled, int delay, int keptMax)
+    static string mainXml(string savePath, string loopFile, int enabled, int delay, int keptMax)
     {
         return "<data><global_params>"
-            + "<item key=\"save_path\" value=\"snap/\"/>"
+            + (savePath == null ? "" : "<item key=\"save_path\" value=\"" + savePath + "\"/>")
             + "<item key=\"loop_config_file\" value=\"" + loopFile + "\"/>"
             + "<item key=\"loop_enabled\" value=\"" + enabled + "\"/>"
             + "<item key=\"loop_run_delay\" value=\"" + delay + "\"/>"
@@ -64,15 +64,20 @@ public class CaptureTests
     [Fact]
     public void Loop_SnapshotsEachCapturer_AndKeepsTheNewestCopies()
     {
-        string dir = sequenceDir(mainXml("", 1, 3, 2), "7," + TestMedia.ClipMRL + "\n");
+        // A save path without a separator, an ID of date-format letters, and a loop key whose
+        // camera gives no picture, so its copy fails every round.
+        string dir = sequenceDir(mainXml("snap", "loop.txt", 1, 3, 2), "dm7," + TestMedia.ClipMRL + "\n");
+        File.WriteAllText(dir + "loop.txt", "A=127.0.0.1:18556/a\n");
         Directory.CreateDirectory(dir + "snap/old");
         CapLoop cl = new CapLoop(null, dir, 5, 10);
         try
         {
             Assert.False(Directory.Exists(dir + "snap/old"));
             Thread.Sleep(6000);
-            Assert.True(File.Exists(dir + "snap/7.jpg"));
-            Assert.Equal(2, Directory.GetFiles(dir + "snap/7").Length);
+            Assert.True(File.Exists(dir + "snap/dm7.jpg"));
+            string[] copies = Directory.GetFiles(dir + "snap/dm7");
+            Assert.Equal(2, copies.Length);
+            Assert.All(copies, f => Assert.StartsWith("dm7_", Path.GetFileName(f)));
         }
         finally
         {
@@ -81,20 +86,29 @@ public class CaptureTests
     }
 
     [Fact]
-    public void Loop_ReloadsAChangedLoopFile_AddingNewKeysAndStoppingTheLeftOnes()
+    public void Settings_WithNoSavePath_LeaveTheFoldersOfTheWorkDirectory()
     {
-        string dir = sequenceDir(mainXml("loop.txt", 1, 3, 0), "7," + TestMedia.ClipMRL + "\n");
+        string dir = sequenceDir(mainXml(null, "", 0, 3, 0), null);
+        Directory.CreateDirectory(dir + "keep");
+        new CapLoop(null, dir, 5, 10).stop();
+        Assert.True(Directory.Exists(dir + "keep"));
+    }
+
+    [Fact]
+    public void Loop_ReloadsAChangedLoopFile_AddingNewKeysAndStoppingTheLeftOnes_KeepingTheDList()
+    {
+        string dir = sequenceDir(mainXml("snap/", "loop.txt", 1, 3, 0), "7," + TestMedia.ClipMRL + "\n");
         File.WriteAllText(dir + "loop.txt", "# cameras\nA=127.0.0.1:18556/a\nB=127.0.0.1:18556/b,ignored\n");
         CapLoop cl = new CapLoop(null, dir, 5, 10);
         try
         {
             Assert.NotNull(cl.getCurrentPic("A", null));
             Assert.NotNull(cl.getCurrentPic("7", null));
-            File.WriteAllText(dir + "loop.txt", "B=127.0.0.1:18556/b\nC=127.0.0.1:18556/c\n");
+            File.WriteAllText(dir + "loop.txt", "B=127.0.0.1:18556/b\n,\nC=127.0.0.1:18556/c\n");
             File.SetLastWriteTime(dir + "loop.txt", DateTime.Now.AddMinutes(1));
             Thread.Sleep(4500);
             Assert.Null(cl.getCurrentPic("A", null));
-            Assert.Null(cl.getCurrentPic("7", null));
+            Assert.NotNull(cl.getCurrentPic("7", null));
             Assert.NotNull(cl.getCurrentPic("B", null));
             Assert.NotNull(cl.getCurrentPic("C", null));
         }

@@ -20,12 +20,16 @@ public class StreamTests
     }
 
     [Fact]
-    public void Relay_ServesTheMediaAsRtspAtPlayMRL()
+    public void Relay_ServesTheMediaAsRtspAtPlayMRL_AndStopUnloadsItsDomain()
     {
-        StreamLoop sl = new StreamLoop(TestMedia.NewEntryPoint(TestMedia.NewDir(), ""), streamList(18554), false);
+        // A stream listed first that cannot be made leaves no domain behind.
+        string dir = streamList(18554);
+        File.WriteAllText(dir + "dlist.txt", "0\nbad port\n" + TestMedia.ClipMRL + "\n--sout=#rtp{sdp=rtsp://:x/}\n"
+            + File.ReadAllText(dir + "dlist.txt"));
+        StreamLoop sl = new StreamLoop(TestMedia.NewEntryPoint(TestMedia.NewDir(), ""), dir, false);
+        IiVRWorkItem item = sl.getIiVRWorkItem(0);
         try
         {
-            IiVRWorkItem item = sl.getIiVRWorkItem(0);
             Assert.Equal("rtsp://127.0.0.1:18554/", item.PlayMRL);
             Assert.Equal("Plain_media_file", item.MediaTypeName);
             Assert.Null(sl.getIiVRWorkItem(1));
@@ -35,6 +39,7 @@ public class StreamTests
         {
             sl.stop();
         }
+        Assert.Throws<AppDomainUnloadedException>(() => item.ID);
     }
 
     [Fact]
@@ -53,6 +58,9 @@ public class StreamTests
         }));
 
         Assert.Equal("1|test clip|Plain_media_file|rtsp://127.0.0.1:18555/|Playing", click(null));
+        Assert.EndsWith("|Paused", click("btnPause"));
+        Assert.EndsWith("|Playing", click("btnResume"));
+        click("btnPause");
         Assert.EndsWith("|Stopped", click("btnStop"));
         Assert.EndsWith("|Playing", click("btnPlay"));
         click("btnExit");
@@ -62,5 +70,15 @@ public class StreamTests
         stopper.Start();
         Assert.True(stopper.Join(10000));
         Assert.DoesNotContain(form, Application.OpenForms.OfType<StreamForm>());
+    }
+
+    [Fact]
+    public void AdminWindow_StopRightAfterStart_ClosesItAndReturns()
+    {
+        StreamLoop sl = new StreamLoop(TestMedia.NewEntryPoint(TestMedia.NewDir(), ""), TestMedia.NewDir(), true);
+        Thread stopper = new Thread(sl.stop);
+        stopper.Start();
+        Assert.True(stopper.Join(10000));
+        Assert.Empty(Application.OpenForms.OfType<StreamForm>());
     }
 }

@@ -5,7 +5,7 @@ using vs.com.dalbero.evdalor.telrerel.dci.ped.impl;
 using vs.com.galretro.pam.nivs;
 
 /// <summary>
-/// A moving test clip made once with ffmpeg, fresh folders, and the module's EntryPoint as the
+/// A moving test clip with a tone made once with ffmpeg, fresh folders, and the module's EntryPoint as the
 /// host builds it.
 /// </summary>
 static class TestMedia
@@ -13,7 +13,7 @@ static class TestMedia
     static readonly Lazy<string> s_clip = new Lazy<string>(() =>
     {
         string path = NewDir() + "clip.ts";
-        Run("ffmpeg", "-v error -f lavfi -i testsrc=size=352x288:rate=25 -t 40 -c:v libx264 -preset ultrafast -pix_fmt yuv420p " + path);
+        Run("ffmpeg", "-v error -f lavfi -i testsrc=size=352x288:rate=25 -f lavfi -i sine -t 40 -c:v libx264 -preset ultrafast -pix_fmt yuv420p -c:a mp2 " + path);
         return path;
     });
 
