@@ -40,13 +40,13 @@ namespace vs.com.galretro.pam.nivs
             // buffer holds 4 bytes per pixel, for example 704×576×4 = 1622016.
             if (sMRL.EndsWith("main"))
             {
-                m_abCurrBMPFrame = new byte[1622016];
-                w=704;h=576;
+                m_abCurrBMPFrame = new byte[ImageFileMaker.MAIN_IMAGE_DATA_LENGTH];
+                w=ImageFileMaker.MAIN_IMAGE_WIDTH;h=ImageFileMaker.MAIN_IMAGE_HEIGHT;
             }
             else
             {
-                m_abCurrBMPFrame = new byte[405504];
-                w=352;h=288;
+                m_abCurrBMPFrame = new byte[ImageFileMaker.SUB_IMAGE_DATA_LENGTH];
+                w=ImageFileMaker.SUB_IMAGE_WIDTH;h=ImageFileMaker.SUB_IMAGE_HEIGHT;
             }
 
             m_playerVLC = new VlcMediaPlayer(m_mediaVLC,w,h);

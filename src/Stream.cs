@@ -147,7 +147,7 @@ namespace vs.com.galretro.pam.nivs
             }
 
 
-            m_playerVLC = new VlcMediaPlayer(m_mediaVLC, 352, 288);
+            m_playerVLC = new VlcMediaPlayer(m_mediaVLC, ImageFileMaker.SUB_IMAGE_WIDTH, ImageFileMaker.SUB_IMAGE_HEIGHT);
 
         }
 

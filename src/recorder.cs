@@ -38,7 +38,7 @@ namespace vs.com.galretro.pam.nivs
             instVLC = new VlcInstance(Arguments.getRecordingArgs(buffering, _acodec.Length == 0 ? "none" : _acodec, path));
             mediaVLC = new VlcMedia(instVLC, mrl);
             // The player is created at 352x288, the sub image size.
-            playerVLC = new VlcMediaPlayer(mediaVLC, 352, 288);
+            playerVLC = new VlcMediaPlayer(mediaVLC, ImageFileMaker.SUB_IMAGE_WIDTH, ImageFileMaker.SUB_IMAGE_HEIGHT);
             IsPlaying = false;
             IsKilled = false;
         }
