@@ -50,10 +50,8 @@ namespace vs.com.galretro.pam.nivs
             m_tmrAutoClose_ssf = new Timer(new TimerCallback((o) =>
             {
                 m_tmrAutoClose_ssf.Change(-1, -1);
-                bool lockTaken = false;
-                try
+                lock (m_oTimerLock_ssf)
                 {
-                    Monitor.Enter(m_oTimerLock_ssf, ref lockTaken);
                     // The form is closed only after it has been open more than 25 s.
                     if (m_ssf != null && (DateTime.Now.Subtract(m_dtStillOpened_ssf).TotalSeconds > 25))
                     {
@@ -66,10 +64,6 @@ namespace vs.com.galretro.pam.nivs
                             m_ssf = null;
                         })); 
                     }
-                }
-                finally
-                {
-                    if (lockTaken) Monitor.Exit(m_oTimerLock_ssf);
                 }
                 m_tmrAutoClose_ssf.Change(2000, 2000);
             }), null, Timeout.Infinite, Timeout.Infinite);
@@ -101,12 +95,10 @@ namespace vs.com.galretro.pam.nivs
         {
             int index;
             byte[] buffer;
-            bool lockTaken = false;
-            try
+            // Holding the refresh lock prevents readLoopFile from swapping or stopping the
+            // capturer list while a frame is read.
+            lock (m_oRefreshLock)
             {
-                // Holding the refresh lock prevents readLoopFile from swapping or stopping the
-                // capturer list while a frame is read.
-                Monitor.Enter(m_oRefreshLock, ref lockTaken);
                 index = getindexOfStreamItem(sMonitorID);
                 if (index > -1)
                 {
@@ -117,10 +109,6 @@ namespace vs.com.galretro.pam.nivs
                     // rebuilds.
                     return m_ifm.ImageData;
                 }
-            }
-            finally
-            {
-                if (lockTaken) Monitor.Exit(m_oRefreshLock);
             }
             return null;
         }
@@ -272,11 +260,8 @@ namespace vs.com.galretro.pam.nivs
             // The file is reloaded only when its write time has changed.
             if (new FileInfo(sFilePath).LastWriteTime != m_dtLoopFileLastWriteTime){
 
-            bool lockTaken = false;
-            try
+            lock (m_oRefreshLock)
             {
-                Monitor.Enter(m_oRefreshLock, ref lockTaken);
-
                 StreamReader sr = null;
                 try
                 {
@@ -347,10 +332,6 @@ namespace vs.com.galretro.pam.nivs
                     if (sr != null) { sr.Close(); sr.Dispose(); } sr = null;
                 }
 
-            }
-            finally
-            {
-                if (lockTaken) Monitor.Exit(m_oRefreshLock);
             }
 
             }

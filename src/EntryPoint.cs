@@ -219,8 +219,7 @@ namespace vs.com.galretro.pam.nivs
                         string sDListLine = getDListLineWithStreamID(scidlist[i], sChannelType);
                         if (!string.IsNullOrEmpty(sDListLine))
                         {
-                            StreamWriter sw = new StreamWriter(m_SeqFileFoldername + "dlist.txt", true);
-                            try
+                            using (StreamWriter sw = new StreamWriter(m_SeqFileFoldername + "dlist.txt", true))
                             {
                                 // Lookup errors come back as text starting with "Error"; they are
                                 // not written, and one is enough to restore the backup after the
@@ -232,11 +231,6 @@ namespace vs.com.galretro.pam.nivs
                                     sw.WriteLine(sDListLine);
                                     avlcpargs.Add(sDListLine);
                                 }
-                            }
-                            finally
-                            {
-                                if (sw != null)
-                                    sw.Dispose();
                             }
                         }
                     }
