@@ -42,7 +42,7 @@ namespace vs.com.galretro.pam.nivs
         public EntryPoint(IDCIConfiguration idcic, IDCILog idcil)
             : base(idcic, idcil)
         {
-            Spring.Context.IApplicationContext ctx = Spring.Context.Support.ContextRegistry.GetContext();
+            Spring.Context.Support.ContextRegistry.GetContext();
             string s = ((System.Collections.Generic.Dictionary<string, object>)m_idcic.GlobalParamMap)["iVRroot"].ToString();
             // A path with no drive colon is treated as relative and resolved against the current
             // directory; the folder names below are appended directly, so the value must end with
@@ -276,7 +276,7 @@ namespace vs.com.galretro.pam.nivs
             string s_sql = Arguments.unicode2psn;
             string device_psn = "";
             Spring.Context.IApplicationContext ctx = Spring.Context.Support.ContextRegistry.GetContext();
-            IDCIDBAccess dbf = ((Spring.Objects.Factory.IObjectFactory)ctx).GetObject("IDCIDBAccess", new Object[] { m_idcic.DBConnInfoMap["SMP"] }) as IDCIDBAccess;
+            IDCIDBAccess dbf = ctx.GetObject("IDCIDBAccess", new Object[] { m_idcic.DBConnInfoMap["SMP"] }) as IDCIDBAccess;
             dbf.clearParameters();
             dbf.addParameter("CAM_ID", DbType.String, sStreamID);
             DataSet ds1 = dbf.executeQuery(s_sql, null);

@@ -24,7 +24,7 @@ namespace vs.com.galretro.pam.nivs.alarm
             // The delegate is kept in a field so the garbage collector does not collect it while
             // native code still holds the callback pointer.
             m_AlarmCallback = new hikMethods.fMessCallBack_NEW(fMessageNew);
-            bool AlarmCallbackSuccess = hikMethods.NET_DVR_SetDVRMessCallBack_NEW(m_AlarmCallback);
+            hikMethods.NET_DVR_SetDVRMessCallBack_NEW(m_AlarmCallback);
         }
 
         bool fMessageNew(int lCommand, string sDVRIP, IntPtr pBuf, uint dwBufLen, ushort dwLinkDVRPort)
