@@ -226,11 +226,11 @@ namespace vs.com.galretro.pam.nivs
                         // File.Copy throws if the formatted name already exists, for example when two
                         // runs fall within the same hundredth of a second.
                         File.Copy(m_sLoop_Save_Path + ct.m_sStreamID + ".jpg", sPath + sFile);
-                        string[] sDirs=Directory.GetFiles(sPath, "*");
-                        Array.Sort(sDirs, new CompareFileByDate());
+                        string[] sKeptFiles=Directory.GetFiles(sPath, "*");
+                        Array.Sort(sKeptFiles, new CompareFileByDate());
                         // Files are sorted oldest first by write time, and the oldest are deleted
                         // until only the maximum number is kept.
-                        for (int j = 0; j < sDirs.Length - m_Loop_Kept_Max_File; j++) File.Delete(sDirs[j]);
+                        for (int j = 0; j < sKeptFiles.Length - m_Loop_Kept_Max_File; j++) File.Delete(sKeptFiles[j]);
                     }
                     catch (Exception ex)
                     {
@@ -276,15 +276,15 @@ namespace vs.com.galretro.pam.nivs
 
                         // Only the text before the first comma is used, and it must be in the form
                         // key=host/path.
-                        string[] lines = sLine.Split(new char[] { ',' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                        string[] tokens = sLine.Split(new char[] { ',' }, 2, StringSplitOptions.RemoveEmptyEntries);
                         // A line of commas alone is skipped like one with no '=', so a reload
                         // never stops half done.
-                        if (lines.Length == 0) continue;
-                        int index = lines[0].IndexOf('=');
+                        if (tokens.Length == 0) continue;
+                        int index = tokens[0].IndexOf('=');
                         if (index == -1) continue;
 
-                        string sKey = lines[0].Substring(0, index);
-                        string sValue = "rtsp://" + lines[0].Substring(index + 1);
+                        string sKey = tokens[0].Substring(0, index);
+                        string sValue = "rtsp://" + tokens[0].Substring(index + 1);
                         index = getindexOfStreamItem(sKey); // find match
                         if (index < 0)
                         {
@@ -350,11 +350,11 @@ namespace vs.com.galretro.pam.nivs
                     {
                         string sLine = sr.ReadLine();
                         if (string.IsNullOrEmpty(sLine) || sLine.StartsWith("#")) continue;
-                        string[] lines = sLine.Split(new char[] { ',' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                        // A line with no comma leaves only one element, so reading lines[1] throws
+                        string[] tokens = sLine.Split(new char[] { ',' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                        // A line with no comma leaves only one element, so reading tokens[1] throws
                         // an exception.
-                        addCaptureItem(lines[0], lines[1], null, null);
-                        m_lsDListID.Add(lines[0]);
+                        addCaptureItem(tokens[0], tokens[1], null, null);
+                        m_lsDListID.Add(tokens[0]);
                     }
                 }
                 catch (Exception ex)

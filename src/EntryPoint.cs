@@ -155,9 +155,9 @@ namespace vs.com.galretro.pam.nivs
                     {
                         // Splits on the first comma only, so commas inside the stream URL survive;
                         // a non-empty line with no comma throws here.
-                        string[] array = readLine.Split(new char[] { ',' }, 2);
-                        connInfo[i, 0] = array[0];   //device_id
-                        connInfo[i, 1] = array[1];   //stream_url
+                        string[] tokens = readLine.Split(new char[] { ',' }, 2);
+                        connInfo[i, 0] = tokens[0];   //device_id
+                        connInfo[i, 1] = tokens[1];   //stream_url
                         iconnInfoLen++;
                     }
                     else
@@ -176,7 +176,7 @@ namespace vs.com.galretro.pam.nivs
 
         private List<string> addStreamToDListFile(string sStreamIDList, string sChannelType)
         {
-            List<string> avlcpargs = new List<string>();
+            List<string> lsAddedLines = new List<string>();
             try
             {
                 string[] scidlist = sStreamIDList.Split(new char[] { '&' }, 50, StringSplitOptions.RemoveEmptyEntries);
@@ -229,7 +229,7 @@ namespace vs.com.galretro.pam.nivs
                                 else
                                 {
                                     sw.WriteLine(sDListLine);
-                                    avlcpargs.Add(sDListLine);
+                                    lsAddedLines.Add(sDListLine);
                                 }
                             }
                         }
@@ -238,7 +238,7 @@ namespace vs.com.galretro.pam.nivs
                 if (iError != 0)
                 {
                     // The lines written before the error are gone from the file, so none is returned.
-                    avlcpargs.Clear();
+                    lsAddedLines.Clear();
                     File.Delete(m_SeqFileFoldername + "dlist.txt");
                     //copy dlist.bak to dlist.txt
                     if (File.Exists(m_SeqFileFoldername + "dlist.bak"))
@@ -250,7 +250,7 @@ namespace vs.com.galretro.pam.nivs
                 Console.WriteLine(e.StackTrace);
             }
 
-            return avlcpargs;
+            return lsAddedLines;
         }
 
         private string getDListLineWithStreamID(string sStreamID, string sChannelType)

@@ -111,27 +111,27 @@ namespace vs.com.galretro.pam.nivs
             m_sFileListEach = sFileListEach;
             m_sVLCArgEach = sVLCArgEach;
 
-            string[] as1 = m_sVLCArgEach.Split(new char[] { ' ' });
-            for (int i = 0; i < as1.Length; i++)
+            string[] asArgs = m_sVLCArgEach.Split(new char[] { ' ' });
+            for (int i = 0; i < asArgs.Length; i++)
             {
                 // Arguments are space-separated, so spaces inside an argument are encoded as %20
                 // and restored here.
-                as1[i] = as1[i].Replace("%20", " ");
-                int szPlayPort1 = as1[i].IndexOf("sdp=rtsp://:");
-                if (szPlayPort1 != -1)  //sdp=rtsp://:8554/0
+                asArgs[i] = asArgs[i].Replace("%20", " ");
+                int PlayPortIdx = asArgs[i].IndexOf("sdp=rtsp://:");
+                if (PlayPortIdx != -1)  //sdp=rtsp://:8554/0
                 {
-                    szPlayPort1 += 12;
+                    PlayPortIdx += 12;
                     //pick up the port number
-                    int szPlayPort2 = as1[i].IndexOf("/", szPlayPort1);
-                    if (szPlayPort2 != -1)
-                        PlayPort = int.Parse(as1[i].Substring(szPlayPort1, szPlayPort2 - szPlayPort1));
+                    int PlayPortEndIdx = asArgs[i].IndexOf("/", PlayPortIdx);
+                    if (PlayPortEndIdx != -1)
+                        PlayPort = int.Parse(asArgs[i].Substring(PlayPortIdx, PlayPortEndIdx - PlayPortIdx));
                 }
             }
 
-            m_instVLC = new VlcInstance(as1);
+            m_instVLC = new VlcInstance(asArgs);
 
             Console.Out.WriteLine("Stream.ctor: arg list:");
-            foreach (string s in as1)
+            foreach (string s in asArgs)
                 Console.Out.WriteLine("Stream.ctor: arg value = " + s);
 
             m_mediaVLC = new VlcMedia(m_instVLC, m_sFileListEach);

@@ -28,7 +28,7 @@ namespace vs.com.galretro.pam.nivs
         private string timestamp2 = "";
         private string driveletter = "";
         DriveInfo[] allDrives = DriveInfo.GetDrives();
-        private int rnd = 0;
+        private int round = 0;
         private int i = 0;
 
 
@@ -68,7 +68,7 @@ namespace vs.com.galretro.pam.nivs
             // DriveInfo.Name.
             driveletter = Path.GetPathRoot(record_path);
             this.getFreeSpace(driveletter);
-            rnd = 0;
+            round = 0;
             stateCode = 0;
 
 
@@ -165,7 +165,7 @@ namespace vs.com.galretro.pam.nivs
                         // turn stops even after a start-up in the transition window.
                         transition = false;
                         aTimer.Enabled = false;        /*              stop the timer now              */
-                        rnd++;
+                        round++;
                         for (i = 0; i < recorders.Count; i++)
                         {
                             // Below 12000 MB free, one oldest file of this channel is deleted per
@@ -180,10 +180,10 @@ namespace vs.com.galretro.pam.nivs
                                     File.Delete(m_string);
                                 }
                             }
-                            // rnd alternates the slot, so the new recorder never replaces the one
+                            // round alternates the slot, so the new recorder never replaces the one
                             // still running until the hour turns.
-                            recorders[i].flip_flop[rnd % 2] = new recorder(2000, "", recorders[i].mrl, recorders[i].record_path + Path.DirectorySeparatorChar + Arguments.getCompleteFilename());
-                            recorders[i].flip_flop[rnd % 2].startRecording();
+                            recorders[i].flip_flop[round % 2] = new recorder(2000, "", recorders[i].mrl, recorders[i].record_path + Path.DirectorySeparatorChar + Arguments.getCompleteFilename());
+                            recorders[i].flip_flop[round % 2].startRecording();
                         }
                         aTimer.Enabled = true;        /*              restart the timer now              */
                         break;
@@ -202,10 +202,10 @@ namespace vs.com.galretro.pam.nivs
                         aTimer.Enabled = false;        /*              stop the timer now              */
                         for (i = 0; i < recorders.Count; i++)
                         {
-                            // Stops the recorder of the slot not just started; at rnd 1 that is
+                            // Stops the recorder of the slot not just started; at round 1 that is
                             // slot 0, the one opened in the constructor.
-                            recorders[i].flip_flop[(rnd - 1) % 2].stop();
-                            recorders[i].flip_flop[(rnd - 1) % 2] = null;
+                            recorders[i].flip_flop[(round - 1) % 2].stop();
+                            recorders[i].flip_flop[(round - 1) % 2] = null;
                         }
                         aTimer.Enabled = true;        /*              restart the timer now              */
                         break;
