@@ -49,7 +49,7 @@ namespace vs.com.galretro.pam.nivs
             // 2 s, so callbacks never overlap.
             m_tmrAutoClose_ssf = new Timer(new TimerCallback((o) =>
             {
-                m_tmrAutoClose_ssf.Change(-1, -1);
+                m_tmrAutoClose_ssf.Change(Timeout.Infinite, Timeout.Infinite);
                 lock (m_oTimerLock_ssf)
                 {
                     // The form is closed only after it has been open more than 25 s.

@@ -49,9 +49,9 @@ public class CaptureTests
         try
         {
             Thread.Sleep(2000);
-            byte[] first = cl.getCurrentPic("7", null).Skip(54).ToArray();
+            byte[] first = cl.getCurrentPic("7", null).Skip(ImageFileMaker.SUB_IMAGE_HEADER_LENGTH).ToArray();
             Thread.Sleep(1000);
-            byte[] second = cl.getCurrentPic("7", null).Skip(54).ToArray();
+            byte[] second = cl.getCurrentPic("7", null).Skip(ImageFileMaker.SUB_IMAGE_HEADER_LENGTH).ToArray();
             Assert.Contains(first, b => b != 0);
             Assert.NotEqual(first, second);
         }

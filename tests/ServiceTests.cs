@@ -49,8 +49,8 @@ public class ServiceTests
             byte[] pic = ep.getCurrentPic("1", "sub");
             byte[] header = File.ReadAllBytes(root + "sequence/header.bin");
             Assert.Equal(ImageFileMaker.SUB_IMAGE_FILE_LENGTH, pic.Length);
-            Assert.Equal(header, pic.Take(54));
-            Assert.Contains(pic.Skip(54), b => b != 0);
+            Assert.Equal(header, pic.Take(ImageFileMaker.SUB_IMAGE_HEADER_LENGTH));
+            Assert.Contains(pic.Skip(ImageFileMaker.SUB_IMAGE_HEADER_LENGTH), b => b != 0);
             Assert.Null(ep.getCurrentPic("2", "sub"));
         }
         finally
